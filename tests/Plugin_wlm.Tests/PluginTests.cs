@@ -44,6 +44,15 @@ namespace Plugin_wlm.Tests
             return _history;
         }
 
+        /// <summary>Bob の会話を開いて Begin し、チェックして見張ります。</summary>
+        private AutomationElement watchBob(string history)
+        {
+            AutomationElement _bob = this.openWindow("IMWindowClass", "Bob", history);
+            this.plugin.Begin();
+            this.control<CheckedListBox>("clbTarget").SetItemChecked(0, true);
+            return _bob;
+        }
+
         private TargetForm form()
         {
             return Application.OpenForms.OfType<TargetForm>().Last(_form => _form.Visible);
@@ -89,10 +98,8 @@ namespace Plugin_wlm.Tests
         [Fact]
         public void FindChatListsNewWindowAndWatchesCheckedOneAgain()
         {
-            AutomationElement _bob = this.openWindow("IMWindowClass", "Bob", "Bob の発言: 箇条書き やあ");
-            this.plugin.Begin();
+            AutomationElement _bob = this.watchBob("Bob の発言: 箇条書き やあ");
             CheckedListBox _list = this.control<CheckedListBox>("clbTarget");
-            _list.SetItemChecked(0, true);
 
             this.openWindow("IMWindowClass", "Alice", "");
             this.control<Button>("btnFindChat").PerformClick();
@@ -106,15 +113,12 @@ namespace Plugin_wlm.Tests
         [Fact]
         public void CheckedWindowTalksEachMessageOnceUntilUnchecked()
         {
-            AutomationElement _bob = this.openWindow("IMWindowClass", "Bob", "Bob の発言: 箇条書き やあ");
-            this.plugin.Begin();
-            CheckedListBox _list = this.control<CheckedListBox>("clbTarget");
-            _list.SetItemChecked(0, true);
+            AutomationElement _bob = this.watchBob("Bob の発言: 箇条書き やあ");
 
             _bob.Value += "\nBob の発言: 箇条書き こんにちは";
             Assert.Equal(new[] { "こんにちは" }, this.talked(1));
 
-            _list.SetItemChecked(0, false);
+            this.control<CheckedListBox>("clbTarget").SetItemChecked(0, false);
             _bob.Value += "\nBob の発言: 箇条書き さようなら";
             Assert.Equal(new[] { "こんにちは" }, this.talked(2));
         }
@@ -122,9 +126,7 @@ namespace Plugin_wlm.Tests
         [Fact]
         public void MoreThanMaxLengthAtOnceIsNotTalkedButTheNextMessageIs()
         {
-            AutomationElement _bob = this.openWindow("IMWindowClass", "Bob", "Bob の発言: 箇条書き やあ");
-            this.plugin.Begin();
-            this.control<CheckedListBox>("clbTarget").SetItemChecked(0, true);
+            AutomationElement _bob = this.watchBob("Bob の発言: 箇条書き やあ");
 
             _bob.Value += "\n" + new string('あ', 200);
             this.talked(1);
@@ -135,9 +137,7 @@ namespace Plugin_wlm.Tests
         [Fact]
         public void SystemMessageIsTalkedOnlyWhenNotIgnored()
         {
-            AutomationElement _bob = this.openWindow("IMWindowClass", "Bob", "Bob の発言: 箇条書き やあ");
-            this.plugin.Begin();
-            this.control<CheckedListBox>("clbTarget").SetItemChecked(0, true);
+            AutomationElement _bob = this.watchBob("Bob の発言: 箇条書き やあ");
 
             _bob.Value += "\nセパレーター Alice が参加しました";
             Assert.Empty(this.talked(1));
@@ -150,10 +150,8 @@ namespace Plugin_wlm.Tests
         [Fact]
         public void EndStopsTalkingAndHidesTheWindowWhichCannotBeClosed()
         {
-            AutomationElement _bob = this.openWindow("IMWindowClass", "Bob", "Bob の発言: 箇条書き やあ");
-            this.plugin.Begin();
+            AutomationElement _bob = this.watchBob("Bob の発言: 箇条書き やあ");
             TargetForm _form = this.form();
-            this.control<CheckedListBox>("clbTarget").SetItemChecked(0, true);
 
             _form.Close();
             Assert.True(_form.Visible);
