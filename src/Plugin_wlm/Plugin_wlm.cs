@@ -328,7 +328,7 @@ namespace Plugin_wlm
             string lasttoken_local = this.getLastToken(talkstr);
             if (lasttoken_local == target.lasttoken) return;
 
-            int _pos = talkstr.LastIndexOf(target.lasttoken);
+            int _pos = target.lasttoken.Length == 0 ? 0 : talkstr.LastIndexOf(target.lasttoken);
             if (_pos < 0 || _pos + target.lasttoken.Length < (talkstr.Length - MAX_TALK_LENGTH))
             {
                 target.lasttoken = lasttoken_local;

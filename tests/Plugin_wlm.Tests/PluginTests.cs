@@ -124,6 +124,15 @@ namespace Plugin_wlm.Tests
         }
 
         [Fact]
+        public void EmptyConversationTalksItsFirstMessageWhole()
+        {
+            AutomationElement _bob = this.watchBob("");
+
+            _bob.Value = "こんにちは";
+            Assert.Equal(new[] { "こんにちは" }, this.talked(1));
+        }
+
+        [Fact]
         public void MoreThanMaxLengthAtOnceIsNotTalkedButTheNextMessageIs()
         {
             AutomationElement _bob = this.watchBob("Bob の発言: 箇条書き やあ");
