@@ -74,6 +74,7 @@ namespace FNF.BouyomiChanApp
             }
 
             ApplicationContext _context = new ApplicationContext();
+            // 入力の終わりに、フォームのスレッドで End を呼ぶためのコントロール
             Control _invoker = new Control();
             IntPtr _handle = _invoker.Handle;
             Thread _reader = new Thread(() =>
