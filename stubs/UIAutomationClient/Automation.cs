@@ -140,9 +140,11 @@ namespace System.Windows.Automation
 
         public AutomationElement FindFirst(TreeScope scope, Condition condition)
         {
-            List<AutomationElement> _found = new List<AutomationElement>();
-            this.collect(scope, condition, _found);
-            return _found.Count > 0 ? _found[0] : null;
+            foreach (AutomationElement _found in this.FindAll(scope, condition))
+            {
+                return _found;
+            }
+            return null;
         }
 
         private void collect(TreeScope scope, Condition condition, List<AutomationElement> found)
