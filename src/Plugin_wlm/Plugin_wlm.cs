@@ -295,7 +295,7 @@ namespace Plugin_wlm
         private string getStringOf(Automation.AutomationElement e)
         {
             object _patobj;
-            if (e.TryGetCurrentPattern(Automation.ValuePattern.Pattern, out _patobj))
+            if (e != null && e.TryGetCurrentPattern(Automation.ValuePattern.Pattern, out _patobj))
             {
                 Automation.ValuePattern _pat = (Automation.ValuePattern)_patobj;
                 return _pat.Current.Value;
@@ -374,7 +374,11 @@ namespace Plugin_wlm
 
         private void TargetForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            e.Cancel = true;
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                this.Hide();
+            }
         }
     }
 

@@ -88,11 +88,15 @@ namespace Plugin_wlm.Tests
             this.openWindow("IMWindowClass", "Bob", "");
             this.openWindow("Notepad", "メモ帳", "");
             this.openWindow("TabbedHostWndClass", "Alice", "");
+            AutomationElement.RootElement.Children.Add(new AutomationElement("IMWindowClass", "Carol", ControlType.Window, null));
 
             this.plugin.Begin();
 
             CheckedListBox _list = this.control<CheckedListBox>("clbTarget");
-            Assert.Equal(new[] { "Bob", "Alice" }, _list.Items.Cast<object>().Select(_item => _item.ToString()));
+            Assert.Equal(new[] { "Bob", "Alice", "Carol" }, _list.Items.Cast<object>().Select(_item => _item.ToString()));
+            // 履歴の見つからない会話も、チェックして落ちません。
+            _list.SetItemChecked(2, true);
+            Assert.Equal(new[] { 2 }, _list.CheckedIndices.Cast<int>());
         }
 
         [Fact]
@@ -157,18 +161,25 @@ namespace Plugin_wlm.Tests
         }
 
         [Fact]
-        public void EndStopsTalkingAndHidesTheWindowWhichCannotBeClosed()
+        public void CloseHidesTheWindowAndEndStopsTalking()
         {
             AutomationElement _bob = this.watchBob("Bob の発言: 箇条書き やあ");
             TargetForm _form = this.form();
 
             _form.Close();
+            Assert.False(_form.Visible);
+            this.plugin.Begin();
             Assert.True(_form.Visible);
 
             this.plugin.End();
             Assert.False(_form.Visible);
             _bob.Value += "\nBob の発言: 箇条書き こんにちは";
             Assert.Empty(this.talked(1));
+
+            // アプリケーションの終了は止めません。
+            System.ComponentModel.CancelEventArgs _exit = new System.ComponentModel.CancelEventArgs();
+            Application.Exit(_exit);
+            Assert.False(_exit.Cancel);
         }
     }
 }
