@@ -308,10 +308,10 @@ namespace Plugin_wlm
 
         private void timer1_Tick(object sender, System.EventArgs e)
         {
-                foreach (FoundElementItem _item in this.activeTargets)
-                {
-                    getUpdate(_item);
-                }
+            foreach (FoundElementItem _item in this.activeTargets)
+            {
+                this.getUpdate(_item);
+            }
         }
 
         private void getUpdate(FoundElementItem target)
